@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using VELVETO;
+
+// The start: does what the host's scripts inside 3ds Max do, one command a job (see README).
+// Arrays are comma-separated numbers in the invariant culture.
+static class Example
+{
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    // what Ctrl+C does for the job being polled
+    static Action cancel = () => { };
+
+    static int Main(string[] a)
+    {
+        Console.CancelKeyPress += (s, e) => { e.Cancel = true; cancel(); };
+        try { return Run(a); }
+        catch (IndexOutOfRangeException) { return Usage(); }
+    }
+
+    static int Usage()
+    {
+        Console.Error.WriteLine(@"usage: Example COMMAND ...
+  version
+  thumb VERTS TRIS COLORS W H OUT.png      (COLORS: 0xRRGGBB or decimal, one per triangle)
+  tint SRC DST HUE SAT TEMP LIGHT
+  protect TEXT | unprotect B64
+  rays ORIGINS DIRS MAXT BOTH VERTS TRIS [VERTS TRIS ...]
+  nearest POINTS MAXD VERTS TRIS [VERTS TRIS ...]
+  cad VERTS TRIS FRAME PARAMS OUT.dxf [TITLE]
+  raster CAM W H SSAA PREFIX VERTS TRIS COLORS [VERTS TRIS COLORS ...]
+  mean IMAGE");
+        return 2;
+    }
+
+    static float[] F(string s) { return s.Split(',').Select(x => float.Parse(x, Inv)).ToArray(); }
+    static double[] D(string s) { return s.Split(',').Select(x => double.Parse(x, Inv)).ToArray(); }
+    static int[] I(string s)
+    {
+        return s.Split(',').Select(x => x.StartsWith("0x") ? Convert.ToInt32(x.Substring(2), 16) : int.Parse(x, Inv)).ToArray();
+    }
+    static string Join<T>(IEnumerable<T> v) where T : IFormattable { return string.Join(" ", v.Select(x => x.ToString(null, Inv))); }
+
+    static int Run(string[] a)
+    {
+        switch (a[0])
+        {
+            case "version":
+                Console.WriteLine(Thumb.Version() + " " + Glue.Version() + " " + Cad.Version());
+                return 0;
+            case "thumb":
+                Console.WriteLine(Thumb.Render(F(a[1]), I(a[2]), I(a[3]), int.Parse(a[4]), int.Parse(a[5]), a[6]));
+                return 0;
+            case "tint":
+                Console.WriteLine(Tint.Apply(a[1], a[2], double.Parse(a[3], Inv), double.Parse(a[4], Inv),
+                                             double.Parse(a[5], Inv), double.Parse(a[6], Inv)));
+                return 0;
+            case "protect":
+                Console.WriteLine(Secure.Protect(a[1]));
+                return 0;
+            case "unprotect":
+                Console.WriteLine(Secure.Unprotect(a[1]) ?? "null");
+                return 0;
+            case "rays":
+            case "nearest":
+                return Query(a);
+            case "cad":
+                return CadToDxf(a);
+            case "raster":
+                return Raster(a);
+            case "mean":
+                int[] m = GeoRasterizer.MeanColor(a[1]);
+                Console.WriteLine(m == null ? "null" : string.Join(",", m));
+                return 0;
+        }
+        return Usage();
+    }
+
+    // J4, J5: one Glue scene from the VERTS TRIS pairs from index 'from' on
+    static int Query(string[] a)
+    {
+        bool rays = a[0] == "rays";
+        int from = rays ? 5 : 3;
+        if (a.Length < from + 2) return Usage();
+        int id = Glue.NewScene();
+        for (int i = from; i + 1 < a.Length; i += 2) Glue.AddMesh(id, F(a[i]), I(a[i + 1]));
+        Glue.Finish(id);
+        float[] r = rays ? Glue.Rays(id, F(a[1]), F(a[2]), double.Parse(a[3], Inv), a[4] == "1" || a[4] == "true")
+                         : Glue.Nearest(id, F(a[1]), double.Parse(a[2], Inv));
+        Glue.FreeScene(id);
+        for (int k = 0; k < r.Length; k += 11) Console.WriteLine(Join(r.Skip(k).Take(11)));
+        return 0;
+    }
+
+    // J6, J7: projection, then both layers' polylines (and TITLE) as DXF records
+    static int CadToDxf(string[] a)
+    {
+        int id = Cad.Project(F(a[1]), I(a[2]), D(a[3]), a[4]);
+        Console.WriteLine(Cad.Stats(id));
+        float[] b = Cad.Bounds(id);
+        Console.WriteLine("bounds " + Join(b));
+        var recs = new List<double>();
+        for (int layer = 0; layer < 2; layer++)
+        {
+            float[] l = Cad.Lines(id, layer);
+            for (int p = 0; p < l.Length; p += 2 + (int)l[p] * 2)
+            {
+                int n = (int)l[p];
+                recs.AddRange(new double[] { 1, layer, l[p + 1], n });
+                for (int j = 0; j < n; j++) recs.AddRange(new double[] { l[p + 2 + j * 2], l[p + 3 + j * 2], 0 });
+            }
+        }
+        string[] texts = new string[0];
+        if (a.Length > 6)
+        {
+            recs.AddRange(new double[] { 2, 0, b[0], b[1], 0, Math.Max(b[2] - b[0], b[3] - b[1]) / 20, 0, 0 });
+            texts = new[] { a[6] };
+        }
+        Console.WriteLine("entities " + Cad.WriteDxf(a[5], new[] { "VISIBLE", "HIDDEN" }, new[] { 7, 8 }, recs.ToArray(), texts));
+        Cad.Free(id);
+        return 0;
+    }
+
+    // J8: one stand-in node per VERTS TRIS COLORS group, then the panel's asynchronous path
+    static int Raster(string[] a)
+    {
+        if (a.Length < 9) return Usage();
+        var recs = new List<int>();
+        Autodesk.Max.Scene.Clear();
+        for (int i = 6, h = 1; i + 2 < a.Length; i += 3, h++)
+        {
+            int[] tris = I(a[i + 1]), cols = I(a[i + 2]);
+            Autodesk.Max.Scene.Add((uint)h, null, F(a[i]), tris, Enumerable.Range(0, tris.Length / 3).ToArray());
+            // handle, a distinct pick colour, the first colour as default, stride 1, then the table
+            recs.AddRange(new[] { h, (h * 53) & 255, (h * 97) & 255, (h * 151) & 255,
+                                  (cols[0] >> 16) & 255, (cols[0] >> 8) & 255, cols[0] & 255, 1, cols.Length });
+            for (int k = 0; k < cols.Length; k++)
+                recs.AddRange(new[] { k + 1, (cols[k] >> 16) & 255, (cols[k] >> 8) & 255, cols[k] & 255 });
+        }
+        var g = new GeoRasterizer(recs.ToArray(), D(a[1]), int.Parse(a[2]), int.Parse(a[3]), int.Parse(a[4]), a[5]);
+        cancel = () => g.Cancel = true;
+        while (g.Step(50) > 0) Console.WriteLine("nodes " + g.NodesDone + "/" + g.NodesTotal);
+        Console.WriteLine("nodes " + g.NodesDone + "/" + g.NodesTotal);
+        g.StartEncode();
+        while (!g.Done) Thread.Sleep(20);
+        Console.WriteLine(g.Error.Length > 0 ? g.Error : g.Result);
+        for (int i = 0; i < g.DrawnHandles.Length; i++) Console.WriteLine("node " + g.DrawnHandles[i] + " pixels " + g.DrawnPixels[i]);
+        return 0;
+    }
+}
