@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using VELVETO;
@@ -31,7 +32,10 @@ static class Example
   nearest POINTS MAXD VERTS TRIS [VERTS TRIS ...]
   cad VERTS TRIS FRAME PARAMS OUT.dxf [TITLE]
   raster CAM W H SSAA PREFIX VERTS TRIS COLORS [VERTS TRIS COLORS ...]
-  mean IMAGE");
+  mean IMAGE
+  request METHOD URL BODY TOKEN | fetch METHOD URL BODY TOKEN      (- for no body or token)
+  asset ROOT CATALOG.json ID RES URL TOKEN
+  annotate ROOT CATALOG.json");
         return 2;
     }
 
@@ -74,8 +78,48 @@ static class Example
                 int[] m = GeoRasterizer.MeanColor(a[1]);
                 Console.WriteLine(m == null ? "null" : string.Join(",", m));
                 return 0;
+            case "request":
+                Console.WriteLine(Net.Request(a[1], a[2], Opt(a[3]), Opt(a[4]), 30000));
+                return 0;
+            case "fetch":
+                int h = Http.Start(a[1], a[2], Opt(a[3]), Opt(a[4]), 30000);
+                string res;
+                while ((res = Http.Poll(h)) == null) Thread.Sleep(50);
+                Console.WriteLine(res);
+                return 0;
+            case "asset":
+                return Asset(a);
+            case "annotate":
+                Console.WriteLine(Downloader.Annotate(a[1], File.ReadAllText(a[2])));
+                return 0;
         }
         return Usage();
+    }
+
+    static string Opt(string s) { return s == "-" ? null : s; }
+
+    // J12: the host's download flow, from the catalog entry to the local index
+    static int Asset(string[] a)
+    {
+        string cat = File.ReadAllText(a[2]), id = a[3], res = a[4];
+        string look = Downloader.Lookup(cat, id, res);
+        if (look.StartsWith("ERR|")) { Console.WriteLine(look); return 1; }
+        string[] f = look.Split(new[] { '|' }, 4);   // format|bytes|sha256|name
+        string dest = Downloader.LocalPath(a[1], id, res, f[0]);
+        int job = Downloader.Start(a[5], Opt(a[6]), dest, long.Parse(f[1], Inv), f[2]);
+        cancel = () => Downloader.Cancel(job);
+        string st, last = null;
+        while (true)
+        {
+            st = Downloader.Poll(job);
+            if (st != last) Console.WriteLine(st);
+            last = st;
+            if (!st.StartsWith("running|")) break;
+            Thread.Sleep(50);
+        }
+        if (!st.StartsWith("done|")) return 1;
+        Console.WriteLine(Downloader.Merge(a[1], cat, id, res));
+        return 0;
     }
 
     // J4, J5: one Glue scene from the VERTS TRIS pairs from index 'from' on
