@@ -35,7 +35,11 @@ static class Example
   mean IMAGE
   request METHOD URL BODY TOKEN | fetch METHOD URL BODY TOKEN      (- for no body or token)
   asset ROOT CATALOG.json ID RES URL TOKEN
-  annotate ROOT CATALOG.json");
+  annotate ROOT CATALOG.json
+  media ROOT SCENE info BASEURL EXPORTDIR | import ID FILE | check IDS | remove ID
+        | frames ID TIMES W H | thumbs ID TIMES W | seq SEQ ID W H NAME FRAME.png...
+        | export EXPORTDIR NAME DURATION ARG... | reveal EXPORTDIR NAME | clip ID URL TOKEN NAME
+        | upload ID URL TOKEN | save FILE JSON | load FILE");
         return 2;
     }
 
@@ -89,6 +93,8 @@ static class Example
                 return 0;
             case "asset":
                 return Asset(a);
+            case "media":
+                return Media(a);
             case "annotate":
                 Console.WriteLine(Downloader.Annotate(a[1], File.ReadAllText(a[2])));
                 return 0;
@@ -192,5 +198,68 @@ static class Example
         Console.WriteLine(g.Error.Length > 0 ? g.Error : g.Result);
         for (int i = 0; i < g.DrawnHandles.Length; i++) Console.WriteLine("node " + g.DrawnHandles[i] + " pixels " + g.DrawnPixels[i]);
         return 0;
+    }
+
+    // J15-J25: the host's media calls; ROOT and the export folder are absolute, as the host's are
+    static int Media(string[] a)
+    {
+        string root = Path.GetFullPath(a[1]), scene = a[2];
+        switch (a[3])
+        {
+            case "info":
+                Console.WriteLine(BiaMedia_cf66c92984c3.Info(a[4], Path.GetFullPath(a[5])));
+                return 0;
+            case "import":
+                return Job(BiaMedia_cf66c92984c3.StartImport(root, scene, a[4], Path.GetFullPath(a[5])));
+            case "check":
+                Console.WriteLine(BiaMedia_cf66c92984c3.Check(root, scene, a[4]));
+                return 0;
+            case "remove":
+                Console.WriteLine(BiaMedia_cf66c92984c3.Remove(root, scene, a[4]));
+                return 0;
+            case "frames":
+                return Job(BiaMedia_cf66c92984c3.StartFrames(root, scene, a[4], a[5], int.Parse(a[6]), int.Parse(a[7])));
+            case "thumbs":
+                return Job(BiaMedia_cf66c92984c3.StartThumbs(root, scene, a[4], a[5], int.Parse(a[6])));
+            case "seq":
+                // the viewport grab: frames copied into the sequence folder as f00001.png, ...
+                int n = a.Length - 9;
+                if (n < 0) return Usage();
+                BiaMedia_cf66c92984c3.SeqClear(root, scene, a[4]);
+                string dir = BiaMedia_cf66c92984c3.SeqDir(root, scene, a[4]);
+                for (int k = 0; k < n; k++) File.Copy(a[9 + k], Path.Combine(dir, "f" + (k + 1).ToString("00000") + ".png"));
+                return Job(BiaMedia_cf66c92984c3.StartSeqEncode(root, scene, a[4], a[5], 0, n, int.Parse(a[6]), int.Parse(a[7]), a[8]));
+            case "export":
+                if (a.Length < 8) return Usage();
+                string joined = string.Join("\u001F", a.Skip(7));
+                string why = BiaMedia_cf66c92984c3.ValidateJoined(joined);
+                if (why.Length > 0) { Console.WriteLine("rejected: " + why); return 1; }
+                return Job(BiaMedia_cf66c92984c3.StartExport(root, Path.GetFullPath(a[4]), scene, joined, a[5], double.Parse(a[6], Inv)));
+            case "reveal":
+                Console.WriteLine(BiaMedia_cf66c92984c3.Reveal(Path.GetFullPath(a[4]), a[5]));
+                return 0;
+            case "clip":
+                return Job(BiaMedia_cf66c92984c3.StartImportClip(root, scene, a[4], a[5], Opt(a[6]), a[7]));
+            case "upload":
+                return Job(BiaMedia_cf66c92984c3.StartUploadClip(root, scene, a[4], a[5], Opt(a[6])));
+            case "save":
+                Console.WriteLine(BiaMedia_cf66c92984c3.SaveProject(a[4], a[5]));
+                return 0;
+            case "load":
+                Console.WriteLine(BiaMedia_cf66c92984c3.LoadProject(a[4]));
+                return 0;
+        }
+        return Usage();
+    }
+
+    // polls a media job until it is no longer running, prints its final status, then drops it
+    static int Job(string id)
+    {
+        cancel = () => BiaMedia_cf66c92984c3.Cancel(id);
+        string st;
+        while ((st = BiaMedia_cf66c92984c3.Status(id)).StartsWith("{\"state\":\"running\"")) Thread.Sleep(100);
+        Console.WriteLine(st);
+        BiaMedia_cf66c92984c3.Drop(id);
+        return st.StartsWith("{\"state\":\"done\"") ? 0 : 1;
     }
 }
