@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using ElroTia.Max;
 using Xunit;
@@ -17,14 +18,35 @@ public class AssemblyResolutionTests
         return a;
     }
 
+    // the host: its own folder is elsewhere, and it loads the plug-in from the plug-in's folder
+    public sealed class Host : MarshalByRefObject
+    {
+        public string[] Run(string plugin, string name)
+        {
+            // using the plug-in (here: reading its resolution log) runs its module initializer
+            PropertyInfo log = Assembly.LoadFrom(plugin).GetType("ElroTia.Max.AssemblyResolution")
+                .GetProperty("Resolved", BindingFlags.Static | BindingFlags.NonPublic);
+            log.GetValue(null);
+            AppDomain.CurrentDomain.Load(name);
+            return ((System.Collections.Generic.IEnumerable<string>)log.GetValue(null)).ToArray();
+        }
+    }
+
     [Fact]
     public void ModuleInitializerResolvesPrivateAssemblyFromPluginFolder()
     {
-        // touching the plug-in runs its module initializer, which hooks AssemblyResolve
-        Assert.Contains("System.Memory", AssemblyResolution.PrivateAssemblies);
-        var older = new Version(OnDisk.Version.Major, OnDisk.Version.Minor, 0, 0);
-        Assembly a = AppDomain.CurrentDomain.Load(Ask("System.Memory", older, OnDisk.GetPublicKeyToken()));
-        Assert.Equal(OnDisk.Version, a.GetName().Version);
+        string hostDir = Path.Combine(Path.GetTempPath(), "program-host");
+        Directory.CreateDirectory(hostDir);
+        File.Copy(typeof(Host).Assembly.Location, Path.Combine(hostDir, "Tests.dll"), true);
+        AppDomain d = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = hostDir });
+        try
+        {
+            var host = (Host)d.CreateInstanceAndUnwrap("Tests", typeof(Host).FullName);
+            var buffers = AssemblyName.GetAssemblyName(Path.Combine(Folder, "System.Buffers.dll"));
+            Assert.Contains("System.Buffers " + buffers.Version + " -> " + buffers.Version,
+                host.Run(Path.Combine(Folder, "Program.dll"), buffers.FullName));
+        }
+        finally { AppDomain.Unload(d); }
     }
 
     [Fact]

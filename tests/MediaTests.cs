@@ -103,7 +103,7 @@ public class MediaTests
         for (int k = 1; k <= 3; k++) File.Copy(frames.Replace("%d", k.ToString()), Path.Combine(dir, "f" + k.ToString("00000") + ".png"));
         Assert.Contains("\"result\":{\"id\":\"vp\",\"name\":\"Viewport video\",\"kind\":\"video\",\"dur\":0.125,\"w\":640,\"h\":360",
             Wait(M.StartSeqEncode(root, Scene, "s1", "vp", 0, 3, 640, 360, "")));
-        Assert.True(M.Check(root, Scene, "vp").Contains("true"));
+        Assert.Equal("{\"vp\":true}", M.Check(root, Scene, "vp"));
         Assert.Contains("\"code\":\"bad_request\"", Wait(M.StartSeqEncode(root, Scene, "s1", "v2", 0, 3, 641, 360, "")));
         Assert.Contains("\"code\":\"bad_request\"", Wait(M.StartSeqEncode(root, Scene, "s1", "v2", 0, 3, 320, 180, "")));
         Assert.Contains("\"code\":\"no_frames\"", Wait(M.StartSeqEncode(root, Scene, "s1", "v2", 2, 0, 640, 360, "")));
