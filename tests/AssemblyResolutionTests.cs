@@ -35,16 +35,20 @@ public class AssemblyResolutionTests
     [Fact]
     public void ModuleInitializerResolvesPrivateAssemblyFromPluginFolder()
     {
-        string hostDir = Path.Combine(Path.GetTempPath(), "program-host");
+        // a plug-in folder of its own (Mono runs a module initializer once per file, in any domain)
+        string hostDir = ImageTests.Tmp("host"), plugin = ImageTests.Tmp("plugin");
         Directory.CreateDirectory(hostDir);
+        Directory.CreateDirectory(plugin);
         File.Copy(typeof(Host).Assembly.Location, Path.Combine(hostDir, "Tests.dll"), true);
+        foreach (string n in AssemblyResolution.PrivateAssemblies.Concat(new[] { "Program" }))
+            if (File.Exists(Path.Combine(Folder, n + ".dll"))) File.Copy(Path.Combine(Folder, n + ".dll"), Path.Combine(plugin, n + ".dll"), true);
         AppDomain d = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = hostDir });
         try
         {
             var host = (Host)d.CreateInstanceAndUnwrap("Tests", typeof(Host).FullName);
             var buffers = AssemblyName.GetAssemblyName(Path.Combine(Folder, "System.Buffers.dll"));
             Assert.Contains("System.Buffers " + buffers.Version + " -> " + buffers.Version,
-                host.Run(Path.Combine(Folder, "Program.dll"), buffers.FullName));
+                host.Run(Path.Combine(plugin, "Program.dll"), buffers.FullName));
         }
         finally { AppDomain.Unload(d); }
     }
