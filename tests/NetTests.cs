@@ -80,7 +80,7 @@ public class NetTests : IDisposable
         for (int i = 0; i < 250 && (r = Http.Poll(id)) == null; i++) Thread.Sleep(20);
         Assert.Equal("404\n{\"code\":\"not_found\"}", r);
         Assert.Null(Http.Poll(id));
-        Assert.Equal("ERR\ntoken refused: not an allowed host", Wait(Http.Start("GET", "https://vendor3d.example/", null, "tok", 5000)));
+        Assert.Equal("ERR\ntoken refused: not an allowed host", Wait(Http.Start("GET", "http://files.example/", null, "tok", 5000)));
     }
 
     static string Wait(int id)
