@@ -76,9 +76,7 @@ public class NetTests : IDisposable
     public void HttpPollHandsResultOutOnce()
     {
         int id = Http.Start("GET", Url("nothing"), null, "tok", 5000);
-        string r = null;
-        for (int i = 0; i < 250 && (r = Http.Poll(id)) == null; i++) Thread.Sleep(20);
-        Assert.Equal("404\n{\"code\":\"not_found\"}", r);
+        Assert.Equal("404\n{\"code\":\"not_found\"}", Wait(id));
         Assert.Null(Http.Poll(id));
         Assert.Equal("ERR\ntoken refused: not an allowed host", Wait(Http.Start("GET", "http://files.example/", null, "tok", 5000)));
     }

@@ -36,7 +36,7 @@ public class RasterTests
         return r;
     }
 
-    static int[] Concat(params int[][] a) { var l = new System.Collections.Generic.List<int>(); foreach (var x in a) l.AddRange(x); return l.ToArray(); }
+    static int[] Concat(params int[][] a) { return a.SelectMany(x => x).ToArray(); }
 
     static string Prefix(string name) { return ImageTests.Tmp(name + "-"); }
 
