@@ -21,10 +21,11 @@ public class AssemblyResolutionTests
     // the host: its own folder is elsewhere, and it loads the plug-in from the plug-in's folder
     public sealed class Host : MarshalByRefObject
     {
-        public string[] Run(string plugin, string name)
+        public string[] Run(string plugin, string name, bool loadFile)
         {
-            // using the plug-in (here: reading its resolution log) runs its module initializer
-            PropertyInfo log = Assembly.LoadFrom(plugin).GetType("ElroTia.Max.AssemblyResolution")
+            // using the plug-in (here: reading its resolution log) runs its module initializer;
+            // LoadFile, unlike LoadFrom, leaves the plug-in's own references to the handler
+            PropertyInfo log = (loadFile ? Assembly.LoadFile(plugin) : Assembly.LoadFrom(plugin)).GetType("ElroTia.Max.AssemblyResolution")
                 .GetProperty("Resolved", BindingFlags.Static | BindingFlags.NonPublic);
             log.GetValue(null);
             AppDomain.CurrentDomain.Load(name);
@@ -35,22 +36,26 @@ public class AssemblyResolutionTests
     [Fact]
     public void ModuleInitializerResolvesPrivateAssemblyFromPluginFolder()
     {
-        // a plug-in folder of its own (Mono runs a module initializer once per file, in any domain)
-        string hostDir = ImageTests.Tmp("host"), plugin = ImageTests.Tmp("plugin");
-        Directory.CreateDirectory(hostDir);
-        Directory.CreateDirectory(plugin);
-        File.Copy(typeof(Host).Assembly.Location, Path.Combine(hostDir, "Tests.dll"), true);
-        foreach (string n in AssemblyResolution.PrivateAssemblies.Concat(new[] { "Program" }))
-            if (File.Exists(Path.Combine(Folder, n + ".dll"))) File.Copy(Path.Combine(Folder, n + ".dll"), Path.Combine(plugin, n + ".dll"), true);
-        AppDomain d = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = hostDir });
-        try
+        // System.Memory through LoadFile: the handler must bind it without needing it itself
+        foreach (string name in new[] { "System.Buffers", "System.Memory" })
         {
-            var host = (Host)d.CreateInstanceAndUnwrap("Tests", typeof(Host).FullName);
-            var buffers = AssemblyName.GetAssemblyName(Path.Combine(Folder, "System.Buffers.dll"));
-            Assert.Contains("System.Buffers " + buffers.Version + " -> " + buffers.Version,
-                host.Run(Path.Combine(plugin, "Program.dll"), buffers.FullName));
+            // a plug-in folder of its own (Mono runs a module initializer once per file, in any domain)
+            string hostDir = ImageTests.Tmp("host-" + name), plugin = ImageTests.Tmp("plugin-" + name);
+            Directory.CreateDirectory(hostDir);
+            Directory.CreateDirectory(plugin);
+            File.Copy(typeof(Host).Assembly.Location, Path.Combine(hostDir, "Tests.dll"), true);
+            foreach (string n in AssemblyResolution.PrivateAssemblies.Concat(new[] { "Program" }))
+                if (File.Exists(Path.Combine(Folder, n + ".dll"))) File.Copy(Path.Combine(Folder, n + ".dll"), Path.Combine(plugin, n + ".dll"), true);
+            AppDomain d = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = hostDir });
+            try
+            {
+                var host = (Host)d.CreateInstanceAndUnwrap("Tests", typeof(Host).FullName);
+                var wanted = AssemblyName.GetAssemblyName(Path.Combine(Folder, name + ".dll"));
+                Assert.Contains(name + " " + wanted.Version + " -> " + wanted.Version,
+                    host.Run(Path.Combine(plugin, "Program.dll"), wanted.FullName, name == "System.Memory"));
+            }
+            finally { AppDomain.Unload(d); }
         }
-        finally { AppDomain.Unload(d); }
     }
 
     [Fact]

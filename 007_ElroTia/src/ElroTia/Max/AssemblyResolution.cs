@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
@@ -123,7 +124,7 @@ namespace ElroTia.Max
             {
                 var diskToken = onDisk.GetPublicKeyToken();
                 if (diskToken == null
-                    || !((ReadOnlySpan<byte>)wantedToken).SequenceEqual(diskToken)) return null;
+                    || !wantedToken.SequenceEqual(diskToken)) return null;
             }
 
             // an already loaded copy with the same name, version and token is reused
@@ -135,7 +136,7 @@ namespace ElroTia.Max
                 if (string.Equals(have.Name, onDisk.Name, StringComparison.OrdinalIgnoreCase)
                     && have.Version == onDisk.Version
                     && have.GetPublicKeyToken() != null && onDisk.GetPublicKeyToken() != null
-                    && ((ReadOnlySpan<byte>)have.GetPublicKeyToken()).SequenceEqual(onDisk.GetPublicKeyToken()))
+                    && have.GetPublicKeyToken().SequenceEqual(onDisk.GetPublicKeyToken()))
                     return loaded;
             }
 
