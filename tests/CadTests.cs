@@ -60,6 +60,12 @@ public class CadTests
         Assert.Single(hid);
         Assert.Equal(new float[] { 3, 1 }, hid[0].Take(2).ToArray());
 
+        // other results made and freed meanwhile on another thread never hide this one
+        int kept = Cad.Project(PlateAndTri, PlateAndTriTris, Top, "mode=1");
+        GlueTests.WhileOthersComeAndGo(() => Cad.Free(Cad.Project(PlateAndTri, PlateAndTriTris, Top, "mode=1")),
+            () => { Cad.Stats(kept); Cad.Bounds(kept); Cad.Lines(kept, 0); });
+        Cad.Free(kept);
+
         int dashed = Cad.Project(PlateAndTri, PlateAndTriTris, Top, "mode=1;hidden=2;dash=0.2;gap=0.1");
         List<float[]> dashes = Polylines(Cad.Lines(dashed, 1));
         Cad.Free(dashed);

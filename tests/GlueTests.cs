@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using VELVETO;
 using Xunit;
 
@@ -43,7 +45,20 @@ public class GlueTests
         // from below, the second mesh is hit first
         float[] up = Glue.Rays(id, new float[] { 0.5f, 0.5f, -3 }, new float[] { 0, 0, 2 }, 100, false);
         Assert.Equal(1, up[0]); Assert.Equal(-1, up[3]); Assert.Equal(-1, up[9]); Assert.Equal(1, up[10]);
+        // other scenes created and freed meanwhile on another thread never hide this one
+        WhileOthersComeAndGo(() => Glue.FreeScene(Glue.NewScene()), () => Glue.Rays(id, org, new float[] { 0, 0, -1 }, 100, false));
         Glue.FreeScene(id);
+    }
+
+    // runs query for three seconds while another thread keeps adding and freeing other entries
+    internal static void WhileOthersComeAndGo(Action churn, Action query)
+    {
+        bool stop = false;
+        var t = new Thread(() => { while (!Volatile.Read(ref stop)) churn(); });
+        t.Start();
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        try { while (sw.ElapsedMilliseconds < 3000) query(); }
+        finally { Volatile.Write(ref stop, true); t.Join(); }
     }
 
     [Fact]

@@ -69,7 +69,8 @@ namespace VELVETO
 
         public static int AddMesh(int id, float[] v, int[] t)
         {
-            Scene s = scenes[id];
+            Scene s;
+            lock (scenes) s = scenes[id];
             int mesh = s.meshes++;
             // Whole triangles only: trailing indices that do not fill a triple are ignored. Each
             // corner is copied by value, so triangles share no vertex storage.
@@ -89,7 +90,9 @@ namespace VELVETO
         {
             // Must run after the last AddMesh and before any query; queries read only the arrays
             // built here, not the lists.
-            Scene s = scenes[id]; s.Build(); return s.n;
+            Scene s;
+            lock (scenes) s = scenes[id];
+            s.Build(); return s.n;
         }
 
         // ---------------- batch queries ----------------
@@ -107,7 +110,8 @@ namespace VELVETO
         public static float[] Rays(int id, float[] org, float[] dir,
             double maxT, bool both)
         {
-            Scene s = scenes[id];
+            Scene s;
+            lock (scenes) s = scenes[id];
             int n = org.Length / 3;
             float[] o = new float[n * S];
             Action<int> solve = k =>
@@ -140,7 +144,8 @@ namespace VELVETO
 
         public static float[] Nearest(int id, float[] pts, double maxD)
         {
-            Scene s = scenes[id];
+            Scene s;
+            lock (scenes) s = scenes[id];
             int n = pts.Length / 3;
             float[] o = new float[n * S];
             Action<int> solve = k =>

@@ -59,18 +59,20 @@ namespace VELVETO
 
         public static void Free(int id) { lock (results) { results.Remove(id); } }
 
-        public static string Stats(int id) { return results[id].stats; }
+        public static string Stats(int id) { lock (results) { return results[id].stats; } }
 
         public static float[] Bounds(int id)
         {
-            double[] b = results[id].bbox;
+            double[] b;
+            lock (results) b = results[id].bbox;
             return new[] { (float)b[0], (float)b[1], (float)b[2], (float)b[3] };
         }
 
         // Linien eines Layers: [count, closed, x0,y0, ...] wiederholend.
         public static float[] Lines(int id, int layer)
         {
-            Result r = results[id];
+            Result r;
+            lock (results) r = results[id];
             List<float> o = new List<float>();
             for (int l = 0; l < r.layers[layer].Count; l++)
             {
