@@ -84,6 +84,12 @@ public class RasterTests
             Assert.True(Math.Abs(grey.R - 90) < 20 && Math.Abs(grey.B - 90) < 20, "default: " + grey);
         }
 
+        // a primitive is drawn through a mesh copy, which is deleted again
+        Scene.Clear();
+        Scene.Add(4, null, Square(-4, -2, 4, 0), Quad, null, true);
+        Assert.Contains("\"drawn\":1,", GeoRasterizer.Rasterize(Rec(4, 10), Cam, 16, 16, 1, Prefix("primitive"), null));
+        Assert.Equal(0, Scene.Copies);
+
         // a cancelled rasterizer stops before the first node
         var g = new GeoRasterizer(Rec(1, 200), Cam, 16, 16, 1, Prefix("cancel"));
         g.Cancel = true;

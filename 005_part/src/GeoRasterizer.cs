@@ -152,12 +152,13 @@ public class GeoRasterizer
 		while (nodePos < nodes.Count && !Cancel && s.ElapsedMilliseconds < budgetMs)
 		{
 			var nl = nodes; IINode n = nl[nodePos++]; Obj o = objs[n.Handle];
+			IObject obj = null; ITriObject tri = null;
 			try
 			{
 				IObjectState os = n.EvalWorldState(time, true);
-				IObject obj = os.Obj;
+				obj = os.Obj;
 				if (obj == null || obj.CanConvertToType(triId) == 0) { noMesh++; continue; }
-				ITriObject tri = obj.ConvertToType(time, triId) as ITriObject;
+				tri = obj.ConvertToType(time, triId) as ITriObject;
 				if (tri == null) { noMesh++; continue; }
 				IMesh m = tri.Mesh;
 				int nv = m.NumVerts, nf = m.NumFaces;
@@ -257,6 +258,8 @@ public class GeoRasterizer
 				if (drewAny) { drawnObjs++; drawnHandles.Add((int)n.Handle); }
 			}
 			catch (Exception ex) { errors++; if (firstError.Length == 0) firstError = ex.Message; }
+			// A converted copy belongs to the caller and is deleted here; the evaluated object stays.
+			finally { if (tri != null && tri.NativePointer != obj.NativePointer) tri.DeleteMe(); }
 		}
 		// After a cancel this returns 0 even with nodes left, so the caller's loop stops; check
 		// Cancel to tell that apart from a finished pass.

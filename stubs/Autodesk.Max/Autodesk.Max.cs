@@ -1,11 +1,13 @@
 // Stand-in for the 3ds Max .NET API (Autodesk.Max.dll), which only exists inside 3ds Max.
 // It holds only the members GeoRasterizer calls, over an in-memory scene: Scene.Add puts nodes
 // under RootNode as the host would, each with a handle, a transform and an optional mesh whose
-// vertices and faces sit in native memory laid out as GeoRasterizer reads them. No rendering or
-// other logic of 3ds Max.
+// vertices and faces sit in native memory laid out as GeoRasterizer reads them. A node may hold a
+// primitive instead, whose ConvertToType hands out a mesh copy that the caller must DeleteMe;
+// Scene.Copies counts those not yet deleted. No rendering or other logic of 3ds Max.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace Autodesk.Max
 {
@@ -22,7 +24,13 @@ namespace Autodesk.Max
         IFace GetFace(int i);
         IPoint3 GetVert(int i);
     }
-    public interface IObject { int CanConvertToType(IClass_ID id); IObject ConvertToType(int time, IClass_ID id); }
+    public interface IObject
+    {
+        int CanConvertToType(IClass_ID id);
+        IObject ConvertToType(int time, IClass_ID id);
+        IntPtr NativePointer { get; }
+        void DeleteMe();
+    }
     public interface ITriObject : IObject { IMesh Mesh { get; } }
     public interface IObjectState { IObject Obj { get; } }
     public interface IINode
@@ -48,11 +56,15 @@ namespace Autodesk.Max
 
         /// <summary>Adds a node under the root. tm: 12 floats, rows 0..3 (x, y, z axes and
         /// position); verts: x,y,z triples; tris: index triples; matIds: one zero-based material
-        /// id per triangle. A null verts gives a node without a mesh.</summary>
-        public static void Add(uint handle, float[] tm, float[] verts, int[] tris, int[] matIds)
+        /// id per triangle. A null verts gives a node without a mesh; primitive makes it a primitive
+        /// that converts to a copy of that mesh.</summary>
+        public static void Add(uint handle, float[] tm, float[] verts, int[] tris, int[] matIds, bool primitive = false)
         {
-            lock (Root) Root.Children.Add(new Node(handle, tm, verts == null ? null : new MeshObject(verts, tris, matIds)));
+            lock (Root) Root.Children.Add(new Node(handle, tm, verts == null ? null : new MeshObject(verts, tris, matIds, primitive)));
         }
+
+        /// <summary>Mesh copies made by ConvertToType and not yet deleted (DeleteMe counts down).</summary>
+        public static int Copies;
 
         public static void Clear() { lock (Root) Root.Children.Clear(); }
     }
@@ -96,12 +108,13 @@ namespace Autodesk.Max
     sealed class MeshObject : IMesh, ITriObject, IObjectState
     {
         readonly float[] verts;
-        readonly int[] faces;
+        readonly int[] faces, tris, mats;
+        readonly bool primitive;
         readonly IntPtr vptr, fptr;
 
-        public MeshObject(float[] v, int[] t, int[] mat)
+        public MeshObject(float[] v, int[] t, int[] mat, bool primitive)
         {
-            verts = v;
+            verts = v; tris = t; mats = mat; this.primitive = primitive;
             int nf = t.Length / 3;
             faces = new int[nf * 5];
             for (int k = 0; k < nf; k++)
@@ -133,7 +146,14 @@ namespace Autodesk.Max
         public IMesh Mesh { get { return this; } }
         public IObject Obj { get { return this; } }
         public int CanConvertToType(IClass_ID id) { return id is ClassId ? 1 : 0; }
-        public IObject ConvertToType(int time, IClass_ID id) { return this; }
+        public IObject ConvertToType(int time, IClass_ID id)
+        {
+            if (!primitive) return this;
+            Interlocked.Increment(ref Scene.Copies);
+            return new MeshObject(verts, tris, mats, false);
+        }
+        public IntPtr NativePointer { get { return fptr; } }
+        public void DeleteMe() { Interlocked.Decrement(ref Scene.Copies); }
     }
 
     sealed class Node : IINode, IObjectState
