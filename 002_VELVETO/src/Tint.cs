@@ -77,11 +77,14 @@ namespace VELVETO
                 Marshal.Copy(srcB, 0, bdOut.Scan0, len);
                 bmp.UnlockBits(bdIn);
                 outBmp.UnlockBits(bdOut);
-                string dstDir = System.IO.Path.GetDirectoryName(dst);
-                if (!string.IsNullOrEmpty(dstDir))
-                    System.IO.Directory.CreateDirectory(dstDir);
-                outBmp.Save(dst, ImageFormat.Png);
-                outBmp.Dispose();
+                try
+                {
+                    string dstDir = System.IO.Path.GetDirectoryName(dst);
+                    if (!string.IsNullOrEmpty(dstDir))
+                        System.IO.Directory.CreateDirectory(dstDir);
+                    outBmp.Save(dst, ImageFormat.Png);
+                }
+                finally { outBmp.Dispose(); }
             }
             return true;
         }

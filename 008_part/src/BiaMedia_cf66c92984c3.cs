@@ -15,10 +15,13 @@ public static class BiaMedia_cf66c92984c3 {
   // ───────── small helpers ─────────
   const char SEP = '\u001F'; // US between MAXScript-joined items
   /// <summary>
-  /// Guards the job table and the one-time FFmpeg search. Job fields themselves are written without
-  /// it.
+  /// Guards the job table. Job fields themselves are written without it.
   /// </summary>
   static readonly object Gate = new object();
+  /// <summary>
+  /// Guards the one-time FFmpeg search, so a long search never holds up Status, Cancel or Start.
+  /// </summary>
+  static readonly object LocateGate = new object();
   /// <summary>
   /// Media and sequence ids must match this before they become file names, so an id can never carry
   /// a path separator or "..".
@@ -112,7 +115,7 @@ public static class BiaMedia_cf66c92984c3 {
     t1.Join(2000); t2.Join(2000);
     stdout = ms.ToArray();
     stderr = err.ToString();
-    return pr.ExitCode;
+    using (pr) return pr.ExitCode;
   }
 
   // ───────── async jobs (progress/status/cancel) ─────────
@@ -142,7 +145,7 @@ public static class BiaMedia_cf66c92984c3 {
   /// and keep the first result.
   /// </summary>
   static void Locate() {
-    lock (Gate) {
+    lock (LocateGate) {
       if (ffTried) return;
       ffTried = true;
       var cands = new List<string>();
@@ -411,6 +414,7 @@ public static class BiaMedia_cf66c92984c3 {
       var dst = Path.Combine(dir, id + Path.GetExtension(srcPath).ToLowerInvariant());
       CopyFile(srcPath, dst, j);
       try { j.Result = Describe(dst, id, Path.GetFileName(srcPath), "import"); }
+      catch (JobError e) when (e.Code == "ffmpeg_missing") { try { File.Delete(dst); } catch { } throw; }
       catch { try { File.Delete(dst); } catch { } throw new JobError("unreadable_media", "the file cannot be read as video or audio"); }
     }, j);
   }
@@ -458,6 +462,7 @@ public static class BiaMedia_cf66c92984c3 {
         throw;
       }
       try { j.Result = Describe(dst, id, string.IsNullOrEmpty(name) ? "AI clip" : name, "ai"); }
+      catch (JobError e) when (e.Code == "ffmpeg_missing") { try { File.Delete(dst); } catch { } throw; }
       catch { try { File.Delete(dst); } catch { } throw new JobError("unreadable_media", "the clip cannot be read"); }
     }, j);
   }
@@ -571,6 +576,7 @@ public static class BiaMedia_cf66c92984c3 {
         // Output of 100 bytes or less is treated as no picture.
         if (o.Length > 100) r.Append("{\"t\":" + N(t) + ",\"jpg\":\"" + Convert.ToBase64String(o) + "\"}");
         else r.Append("null");
+        j.Progress = (double)done / times.Length * 0.98;
       }
       j.Result = r.Append("]}").ToString();
     }, j);
