@@ -67,10 +67,12 @@ namespace VELVETO
             lock (scenes) { scenes.Remove(id); }
         }
 
+        // The table is read under the same lock that NewScene and FreeScene write it under.
+        private static Scene Find(int id) { lock (scenes) { return scenes[id]; } }
+
         public static int AddMesh(int id, float[] v, int[] t)
         {
-            Scene s;
-            lock (scenes) s = scenes[id];
+            Scene s = Find(id);
             int mesh = s.meshes++;
             // Whole triangles only: trailing indices that do not fill a triple are ignored. Each
             // corner is copied by value, so triangles share no vertex storage.
@@ -90,9 +92,7 @@ namespace VELVETO
         {
             // Must run after the last AddMesh and before any query; queries read only the arrays
             // built here, not the lists.
-            Scene s;
-            lock (scenes) s = scenes[id];
-            s.Build(); return s.n;
+            Scene s = Find(id); s.Build(); return s.n;
         }
 
         // ---------------- batch queries ----------------
@@ -110,8 +110,7 @@ namespace VELVETO
         public static float[] Rays(int id, float[] org, float[] dir,
             double maxT, bool both)
         {
-            Scene s;
-            lock (scenes) s = scenes[id];
+            Scene s = Find(id);
             int n = org.Length / 3;
             float[] o = new float[n * S];
             Action<int> solve = k =>
@@ -144,8 +143,7 @@ namespace VELVETO
 
         public static float[] Nearest(int id, float[] pts, double maxD)
         {
-            Scene s;
-            lock (scenes) s = scenes[id];
+            Scene s = Find(id);
             int n = pts.Length / 3;
             float[] o = new float[n * S];
             Action<int> solve = k =>

@@ -59,20 +59,21 @@ namespace VELVETO
 
         public static void Free(int id) { lock (results) { results.Remove(id); } }
 
-        public static string Stats(int id) { lock (results) { return results[id].stats; } }
+        // The table is read under the same lock that Project and Free write it under.
+        private static Result Find(int id) { lock (results) { return results[id]; } }
+
+        public static string Stats(int id) { return Find(id).stats; }
 
         public static float[] Bounds(int id)
         {
-            double[] b;
-            lock (results) b = results[id].bbox;
+            double[] b = Find(id).bbox;
             return new[] { (float)b[0], (float)b[1], (float)b[2], (float)b[3] };
         }
 
         // Linien eines Layers: [count, closed, x0,y0, ...] wiederholend.
         public static float[] Lines(int id, int layer)
         {
-            Result r;
-            lock (results) r = results[id];
+            Result r = Find(id);
             List<float> o = new List<float>();
             for (int l = 0; l < r.layers[layer].Count; l++)
             {
