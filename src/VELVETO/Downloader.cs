@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace VELVETO
 {
@@ -335,10 +336,10 @@ namespace VELVETO
         // ------------------------------------------------------------------
         // Catalog JSON and the local index ({root}\index.json / index.js).
 
-        // A fresh parser per call: the reader keeps its position in instance fields.
-        private static JsonX Js() { return new JsonX(); }
+        // A fresh serializer per call, with no length cap and JSON nested at most 64 deep.
+        private static JavaScriptSerializer Js() { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 64 }; }
 
-        // Parses into Dictionary<string,object> / object[] / string / int / long / double / bool / null.
+        // Parses into Dictionary<string,object> / object[] / string / int / long / decimal / double / bool / null.
         public static object ParseJson(string json) { return Js().DeserializeObject(json); }
 
         // Extension the remote file uses for a resolution ("hdr" / "exr").
@@ -561,210 +562,6 @@ namespace VELVETO
                 return "OK";
             }
             catch (Exception e) { return "ERR|" + e.Message; }
-        }
-
-        // ------------------------------------------------------------------
-        // Depth-capped JSON reader/writer: DeserializeObject(string),
-        // Serialize(object)->string. \u escapes accepted on input.
-        private sealed class JsonX
-        {
-            private string t;
-            private int i, depth;
-
-            public object DeserializeObject(string json)
-            {
-                t = json ?? ""; i = 0; depth = 0;
-                Ws();
-                object o = Val();
-                Ws();
-                // Anything but whitespace after the first value is rejected.
-                if (i != t.Length) throw new FormatException("JSON: trailing text at " + i);
-                return o;
-            }
-
-            /// <summary>
-            /// Only space, tab, CR and LF count as whitespace.
-            /// </summary>
-            private void Ws() { while (i < t.Length && (t[i] == ' ' || t[i] == '\t' || t[i] == '\r' || t[i] == '\n')) i++; }
-
-            private object Val()
-            {
-                if (i >= t.Length) throw new FormatException("JSON: unexpected end");
-                char c = t[i];
-                if (c == '{')
-                {
-                    // The 65th nested object or array throws, which keeps recursion bounded.
-                    if (++depth > 64) throw new FormatException("JSON: too deep");
-                    i++;
-                    var d = new Dictionary<string, object>();
-                    Ws();
-                    if (t[i] == '}') { i++; depth--; return d; }
-                    while (true)
-                    {
-                        Ws();
-                        string k = Str(); Ws();
-                        if (t[i] != ':') throw new FormatException("JSON: ':' expected at " + i);
-                        i++; Ws();
-                        d[k] = Val(); Ws();
-                        if (t[i] == ',') { i++; continue; }
-                        break;
-                    }
-                    if (t[i] != '}') throw new FormatException("JSON: ',' or '}' expected at " + i);
-                    i++;
-                    depth--;
-                    return d;
-                }
-                if (c == '[')
-                {
-                    if (++depth > 64) throw new FormatException("JSON: too deep");
-                    i++;
-                    var arr = new List<object>();
-                    Ws();
-                    if (t[i] == ']') { i++; depth--; return arr.ToArray(); }
-                    while (true)
-                    {
-                        Ws(); arr.Add(Val()); Ws();
-                        if (t[i] == ',') { i++; continue; }
-                        break;
-                    }
-                    if (t[i] != ']') throw new FormatException("JSON: ',' or ']' expected at " + i);
-                    i++;
-                    depth--;
-                    return arr.ToArray();
-                }
-                if (c == '"') return Str();
-                if (string.CompareOrdinal(t, i, "true", 0, 4) == 0) { i += 4; return true; }
-                if (string.CompareOrdinal(t, i, "false", 0, 5) == 0) { i += 5; return false; }
-                if (string.CompareOrdinal(t, i, "null", 0, 4) == 0) { i += 4; return null; }
-                int s = i;
-                while (i < t.Length && "+-0123456789.eE".IndexOf(t[i]) >= 0) i++;
-                string num = t.Substring(s, i - s);
-                if (num.Length == 0) throw new FormatException("JSON: unexpected character at " + s);
-                // Without '.', 'e' or 'E' the number is read as an integer: "12" gives an int and
-                // "3000000000" gives a long. "1e3" goes to double.Parse and gives 1000.0.
-                if (num.IndexOfAny(new[] { '.', 'e', 'E' }) < 0)
-                {
-                    long n;
-                    if (long.TryParse(num, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out n))
-                        return n >= int.MinValue && n <= int.MaxValue ? (object)(int)n : n;
-                }
-                return double.Parse(num, CultureInfo.InvariantCulture);
-            }
-
-            private string Str()
-            {
-                if (t[i] != '"') throw new FormatException("JSON: string expected at " + i);
-                i++;
-                var sb = new StringBuilder();
-                while (true)
-                {
-                    if (i >= t.Length) throw new FormatException("JSON: unterminated string");
-                    char c = t[i++];
-                    if (c == '"') break;
-                    if (c == '\\')
-                    {
-                        char e = t[i++];
-                        switch (e)
-                        {
-                            case 'n': sb.Append('\n'); break;
-                            case 'r': sb.Append('\r'); break;
-                            case 't': sb.Append('\t'); break;
-                            case 'b': sb.Append('\b'); break;
-                            case 'f': sb.Append('\f'); break;
-                            case 'u': sb.Append((char)Convert.ToInt32(t.Substring(i, 4), 16)); i += 4; break;
-                            // Any other escaped character stands for itself, so "\/" gives "/".
-                            default: sb.Append(e); break;
-                        }
-                    }
-                    else sb.Append(c);
-                }
-                return sb.ToString();
-            }
-
-            public string Serialize(object o)
-            {
-                var sb = new StringBuilder();
-                W(sb, o, 0);
-                return sb.ToString();
-            }
-
-            private static void W(StringBuilder sb, object o, int dp)
-            {
-                if (dp > 64) throw new InvalidOperationException("JSON: too deep");
-                if (o == null) { sb.Append("null"); return; }
-                // Strings are handled before the IEnumerable branch, which would otherwise write a
-                // string as an array of its characters.
-                if (o is string) { Q(sb, (string)o); return; }
-                if (o is bool) { sb.Append((bool)o ? "true" : "false"); return; }
-                if (o is double)
-                {
-                    double d = (double)o;
-                    // JSON has no literal for NaN or the infinities, so they are written as null.
-                    // "R" keeps other doubles round-trippable.
-                    sb.Append(double.IsNaN(d) || double.IsInfinity(d) ? "null" : d.ToString("R", CultureInfo.InvariantCulture));
-                    return;
-                }
-                if (o is float || o is decimal)
-                { sb.Append(Convert.ToString(o, CultureInfo.InvariantCulture)); return; }
-                if (o is int || o is long || o is short || o is byte || o is uint || o is ulong || o is ushort)
-                { sb.Append(Convert.ToString(o, CultureInfo.InvariantCulture)); return; }
-                // Dictionaries are tested before the IEnumerable branch below. A Dictionary is
-                // also enumerable and would otherwise be written as an array of key/value pairs.
-                var d2 = o as Dictionary<string, object>;
-                if (d2 != null)
-                {
-                    sb.Append('{');
-                    bool f = true;
-                    foreach (var kv in d2)
-                    {
-                        if (!f) sb.Append(',');
-                        f = false;
-                        Q(sb, kv.Key);
-                        sb.Append(':');
-                        W(sb, kv.Value, dp + 1);
-                    }
-                    sb.Append('}');
-                    return;
-                }
-                var en = o as System.Collections.IEnumerable;
-                if (en != null)
-                {
-                    sb.Append('[');
-                    bool f2 = true;
-                    foreach (var x in en)
-                    {
-                        if (!f2) sb.Append(',');
-                        f2 = false;
-                        W(sb, x, dp + 1);
-                    }
-                    sb.Append(']');
-                    return;
-                }
-                Q(sb, Convert.ToString(o, CultureInfo.InvariantCulture));
-            }
-
-            private static void Q(StringBuilder sb, string s)
-            {
-                sb.Append('"');
-                foreach (char c in s)
-                {
-                    switch (c)
-                    {
-                        case '"': sb.Append("\\\""); break;
-                        case '\\': sb.Append("\\\\"); break;
-                        case '\n': sb.Append("\\n"); break;
-                        case '\r': sb.Append("\\r"); break;
-                        case '\t': sb.Append("\\t"); break;
-                        case '\b': sb.Append("\\b"); break;
-                        case '\f': sb.Append("\\f"); break;
-                        default:
-                            if (c < 32) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                            else sb.Append(c);
-                            break;
-                    }
-                }
-                sb.Append('"');
-            }
         }
     }
 }
