@@ -151,7 +151,7 @@ public class GeoRasterizer
 		Stopwatch s = Stopwatch.StartNew();
 		while (nodePos < nodes.Count && !Cancel && s.ElapsedMilliseconds < budgetMs)
 		{
-			var nl = nodes; IINode n = nl[nodePos++]; Obj o = objs[n.Handle];
+			IINode n = nodes[nodePos++]; Obj o = objs[n.Handle];
 			IObject obj = null; ITriObject tri = null;
 			try
 			{
@@ -318,11 +318,11 @@ public class GeoRasterizer
 			alb_ = new byte[w * h * 3], idm = new byte[w * h * 3], sil = new byte[w * h * 3];
 
 		// --- downsample SSAA ---
-		int ss2 = ssaa * ssaa, covered = 0, topRows = 0, topHalf = Math.Max(1, (int)(h * 0.12));
+		int ss2 = ssaa * ssaa, covered = 0, topCovered = 0, topBand = Math.Max(1, (int)(h * 0.12));
 		for (int y = 0; y < h; y++)
 			for (int x = 0; x < w; x++)
 			{
-				int cov = 0, sr = 0, sg = 0, sb = 0, nr = 0, ng = 0, vb = 0, n_ = 0;
+				int cov = 0, sr = 0, sg = 0, sb = 0, nr = 0, ng = 0, nb = 0, n_ = 0;
 				for (int j = 0; j < ssaa; j++)
 					for (int i = 0; i < ssaa; i++)
 					{
@@ -334,17 +334,17 @@ public class GeoRasterizer
 						// to 0 or 255.
 						double t = far > near ? 1.0 - (z - near) / (far - near) : 1.0;
 						cov += (int)Math.Max(0, Math.Min(255, t * 255));
-						sr += alb[hi * 3]; sg += alb[hi * 3 + 1]; vb += alb[hi * 3 + 2];
-						nr += nor[hi * 3]; ng += nor[hi * 3 + 1]; sb += nor[hi * 3 + 2];
+						sr += alb[hi * 3]; sg += alb[hi * 3 + 1]; sb += alb[hi * 3 + 2];
+						nr += nor[hi * 3]; ng += nor[hi * 3 + 1]; nb += nor[hi * 3 + 2];
 					}
 				int o_ = (y * w + x) * 3;
-				if (n_ > 0) { covered++; if (y < topHalf) topRows++; }
+				if (n_ > 0) { covered++; if (y < topBand) topCovered++; }
 				// Silhouette is the covered fraction: 3 of 4 sub-pixels with ssaa 2 gives 191.
 				sil[o_] = sil[o_ + 1] = sil[o_ + 2] = (byte)(n_ * 255 / ss2);
 				byte gl = (byte)(cov / ss2);
 				dep[o_] = dep[o_ + 1] = dep[o_ + 2] = gl;
-				alb_[o_] = (byte)(sr / ss2); alb_[o_ + 1] = (byte)(sg / ss2); alb_[o_ + 2] = (byte)(vb / ss2);
-				nrm[o_] = (byte)(nr / ss2); nrm[o_ + 1] = (byte)(ng / ss2); nrm[o_ + 2] = (byte)(sb / ss2);
+				alb_[o_] = (byte)(sr / ss2); alb_[o_ + 1] = (byte)(sg / ss2); alb_[o_ + 2] = (byte)(sb / ss2);
+				nrm[o_] = (byte)(nr / ss2); nrm[o_ + 1] = (byte)(ng / ss2); nrm[o_ + 2] = (byte)(nb / ss2);
 				// id : pas de moyenne (couleurs symboliques) -> sous-pixel central
 				int hi0 = ((y * ssaa + ssaa / 2) * W + (x * ssaa + ssaa / 2));
 				idm[o_] = idc[hi0 * 3]; idm[o_ + 1] = idc[hi0 * 3 + 1]; idm[o_ + 2] = idc[hi0 * 3 + 2];
@@ -395,7 +395,7 @@ public class GeoRasterizer
 			+ ",\"nodesRequested\":" + objs.Count + ",\"nodesFound\":" + nodes.Count + ",\"drawn\":" + drawnObjs + ",\"noMesh\":" + noMesh + ",\"errors\":" + errors
 			+ ",\"trianglesIn\":" + trisIn + ",\"trianglesRasterised\":" + trisDrawn
 			+ ",\"coveragePct\":" + (100.0 * covered / (w * h)).ToString("0.0", CultureInfo.InvariantCulture)
-			+ ",\"topCoveragePct\":" + (100.0 * topRows / (w * topHalf)).ToString("0.0", CultureInfo.InvariantCulture)
+			+ ",\"topCoveragePct\":" + (100.0 * topCovered / (w * topBand)).ToString("0.0", CultureInfo.InvariantCulture)
 			+ ",\"depthNear\":" + near.ToString("0.0", CultureInfo.InvariantCulture)
 			+ ",\"depthFar\":" + far.ToString("0.0", CultureInfo.InvariantCulture)
 			+ ",\"ms\":" + sw.ElapsedMilliseconds
@@ -547,7 +547,7 @@ public class GeoRasterizer
 		using (Bitmap bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb))
 		{
 			BitmapData bd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
-			unsafeCopy(rgb, w, h, bd);
+			CopyRgbToBgr(rgb, w, h, bd);
 			bmp.UnlockBits(bd);
 			if (jpeg)
 			{
@@ -564,7 +564,7 @@ public class GeoRasterizer
 	}
 
 	// copie RGB -> BGR ligne par ligne dans les donnees verrouillees du bitmap
-	static void unsafeCopy(byte[] rgb, int w, int h, BitmapData bd)
+	static void CopyRgbToBgr(byte[] rgb, int w, int h, BitmapData bd)
 	{
 		byte[] row = new byte[w * 3];
 		for (int y = 0; y < h; y++)
