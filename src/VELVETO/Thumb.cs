@@ -53,7 +53,7 @@ namespace VELVETO
             for (int i = 0; i < nv; i++)
             {
                 double X = v[i * 3] - cx, Y = v[i * 3 + 1] - cy, Z = v[i * 3 + 2] - cz;
-                double a = X * rrx + Y * rry + Z * 0;
+                double a = X * rrx + Y * rry + Z * rrz;
                 double b = X * urx + Y * ury + Z * urz;
                 double c = X * Fx + Y * Fy + Z * Fz; // depth (smaller toward viewer)
                 sx[i] = a; sy[i] = b; sz[i] = c;
@@ -174,9 +174,8 @@ namespace VELVETO
                                 sr += (c2>>16)&255; sg += (c2>>8)&255; sbb += c2&255;
                             }
                         }
-                        int d2 = 9;
                         // Integer division truncates the 9-sample average.
-                        bmp.SetPixel(px, py, Color.FromArgb(sr/d2, sg/d2, sbb/d2));
+                        bmp.SetPixel(px, py, Color.FromArgb(sr/9, sg/9, sbb/9));
                     }
                 }
                 bmp.Save(path, ImageFormat.Png);
