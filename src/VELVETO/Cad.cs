@@ -469,11 +469,10 @@ namespace VELVETO
             if (n == 0) return polys;
             HashSet<string> seen = new HashSet<string>();
             List<Seg> dedupd = new List<Seg>();
-            double q = eps;
             foreach (Seg s in segs)
             {
-                long k1 = (long)Math.Round(s.ax / q), k2 = (long)Math.Round(s.ay / q);
-                long k3 = (long)Math.Round(s.bx / q), k4 = (long)Math.Round(s.by / q);
+                long k1 = (long)Math.Round(s.ax / eps), k2 = (long)Math.Round(s.ay / eps);
+                long k3 = (long)Math.Round(s.bx / eps), k4 = (long)Math.Round(s.by / eps);
                 if (k1 == k3 && k2 == k4) continue;
                 string key = (k1 < k3 || (k1 == k3 && k2 < k4))
                              ? k1 + "," + k2 + "," + k3 + "," + k4
@@ -482,7 +481,7 @@ namespace VELVETO
             }
             n = dedupd.Count;
             Func<double, double, string> keyf = (x, y) =>
-                Math.Round(x / q) + "," + Math.Round(y / q);
+                Math.Round(x / eps) + "," + Math.Round(y / eps);
             Dictionary<string, List<int>> adj = new Dictionary<string, List<int>>();
             for (int i = 0; i < n; i++)
             {
