@@ -244,7 +244,7 @@ namespace VELVETO
                             j.state = "error";
                             return;
                         }
-                        finally { ((IDisposable)r).Dispose(); }
+                        finally { r.Dispose(); }
                     }
 
                     // Published so that Cancel can dispose the response and make a blocked Read
@@ -296,7 +296,7 @@ namespace VELVETO
                         j.state = j.cancel ? "cancelled" : "paused";
                         return;
                     }
-                    finally { ((IDisposable)res).Dispose(); }
+                    finally { res.Dispose(); }
 
                     // Keep a short part file; the next job resumes via Range.
                     long have = new FileInfo(part).Length;
@@ -526,9 +526,9 @@ namespace VELVETO
                     dest["name"] = S(item.ContainsKey("name") ? item["name"] : id);
                     string cat0 = S(item.ContainsKey("category") ? item["category"] : "");
                     dest["category"] = cat0;
-                    dest["categories"] = cat0 == "" ? (object)new object[0] : new object[] { cat0 };
+                    dest["categories"] = cat0 == "" ? new object[0] : new object[] { cat0 };
                     dest["tags"] = new object[0];
-                    dest["authors"] = item.ContainsKey("authors") ? item["authors"] : (object)new object[0];
+                    dest["authors"] = item.ContainsKey("authors") ? item["authors"] : new object[0];
                     dest["license"] = S(item.ContainsKey("license") ? item["license"] : "");
                     var prev = new Dictionary<string, object>();
                     prev["file"] = "previews/" + id + ".webp";
