@@ -104,7 +104,7 @@ static class Example
 
     static string Opt(string s) { return s == "-" ? null : s; }
 
-    // J12: the host's download flow, from the catalog entry to the local index
+    // the host's download flow, from the catalog entry to the local index
     static int Asset(string[] a)
     {
         string cat = File.ReadAllText(a[2]), id = a[3], res = a[4];
@@ -128,7 +128,7 @@ static class Example
         return 0;
     }
 
-    // J4, J5: one Glue scene from the VERTS TRIS pairs from index 'from' on
+    // one Glue scene from the VERTS TRIS pairs from index 'from' on
     static int Query(string[] a)
     {
         bool rays = a[0] == "rays";
@@ -144,7 +144,7 @@ static class Example
         return 0;
     }
 
-    // J6, J7: projection, then both layers' polylines (and TITLE) as DXF records
+    // projection, then both layers' polylines (and TITLE) as DXF records
     static int CadToDxf(string[] a)
     {
         int id = Cad.Project(F(a[1]), I(a[2]), D(a[3]), a[4]);
@@ -173,7 +173,7 @@ static class Example
         return 0;
     }
 
-    // J8: one stand-in node per VERTS TRIS COLORS group, then the panel's asynchronous path
+    // one stand-in node per VERTS TRIS COLORS group, then the panel's asynchronous path
     static int Raster(string[] a)
     {
         if (a.Length < 9) return Usage();
@@ -200,7 +200,7 @@ static class Example
         return 0;
     }
 
-    // J15-J25: the host's media calls; ROOT and the export folder are absolute, as the host's are
+    // the host's media calls; ROOT and the export folder are absolute, as the host's are
     static int Media(string[] a)
     {
         string root = Path.GetFullPath(a[1]), scene = a[2];

@@ -5,7 +5,7 @@ using System.Reflection;
 using ElroTia.Max;
 using Xunit;
 
-// J14 private assemblies resolved from the plug-in folder.
+// Private assemblies resolved from the plug-in folder.
 public class AssemblyResolutionTests
 {
     static readonly string Folder = Path.GetDirectoryName(typeof(AssemblyResolution).Assembly.Location);

@@ -4,7 +4,7 @@ using System.Linq;
 using VELVETO;
 using Xunit;
 
-// J6 hidden-line projection, J7 DXF export.
+// Hidden-line projection and DXF export.
 public class CadTests
 {
     // looking down the z axis from above: u = x, v = y, depth = -z

@@ -3,7 +3,7 @@ using System.Threading;
 using VELVETO;
 using Xunit;
 
-// J4 ray casts, J5 nearest points.
+// Ray casts and nearest points.
 public class GlueTests
 {
     // a unit square in the plane z = z0, as two triangles

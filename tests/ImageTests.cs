@@ -4,7 +4,7 @@ using System.IO;
 using VELVETO;
 using Xunit;
 
-// J1 thumbnails, J2 tint, J3 token protection.
+// Thumbnails, tint and token protection.
 public class ImageTests
 {
     static readonly float[] Tet = { 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1 };

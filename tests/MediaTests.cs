@@ -6,7 +6,7 @@ using System.Threading;
 using Xunit;
 using M = BiaMedia_cf66c92984c3;
 
-// J15-J25 media jobs, with Debian's ffmpeg through the stubs/ shims.
+// Media jobs, with Debian's ffmpeg through the stubs/ shims.
 public class MediaTests
 {
     static readonly string Clip;
@@ -123,7 +123,7 @@ public class MediaTests
         Assert.Contains("\"result\":{\"name\":\"my_demo-", st);
         string name = Path.GetFileName(Directory.GetFiles(exp).Single());
         Assert.Matches(@"^my_demo-\d{14}\.mp4$", name);
-        // J22: Explorer (the stand-in on PATH) shows it; a name with a path in it is refused
+        // Explorer (the stand-in on PATH) shows it; a name with a path in it is refused
         Assert.True(M.Reveal(exp, name));
         Assert.False(M.Reveal(exp, "../" + name));
         Assert.False(M.Reveal(exp, "missing.mp4"));

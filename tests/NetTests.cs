@@ -8,7 +8,7 @@ using System.Threading;
 using VELVETO;
 using Xunit;
 
-// J10 request, J11 background request, J12 asset download, J13 annotate; against the service
+// Request, background request, asset download and annotate; against the service
 // stand-in on a free loopback port.
 public class NetTests : IDisposable
 {

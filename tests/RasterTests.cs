@@ -6,7 +6,7 @@ using System.Threading;
 using Autodesk.Max;
 using Xunit;
 
-// J8 G-buffer passes through the Autodesk.Max stand-in scene, J9 mean colour.
+// G-buffer passes through the Autodesk.Max stand-in scene, and the mean colour.
 public class RasterTests
 {
     // camera at z = 10 looking down -z: right, up, back, position, fov, shift, near
